@@ -81,7 +81,7 @@ namespace SetConnectPassword
             catch (System.Exception ex)
             {
                 MessageBox.Show(ex.Message);
-                Environment.Exit(0);
+                Environment.Exit(1);
             }
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
@@ -69,6 +70,19 @@ namespace SetConnectPassword.Tests
                 }
                 // The name comparison is case-sensitive: "labor" is another data box.
                 Assert.Equal(other, key.GetValue("Box3"));
+            }
+
+            // With no data box of that name, the run shows its message box, closed here by xdotool's
+            // Return, and ends with exit code 1.
+            var start = new ProcessStartInfo("mono", "\"" + System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SetConnectPassword.exe") + "\" neu Fehlt") { UseShellExecute = false, RedirectStandardError = true };
+            using (var process = Process.Start(start))
+            {
+                while (!process.WaitForExit(500))
+                {
+                    Process.Start("xdotool", "key Return").WaitForExit();
+                }
+                Assert.Equal("", process.StandardError.ReadToEnd());
+                Assert.Equal(1, process.ExitCode);
             }
         }
     }

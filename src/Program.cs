@@ -36,11 +36,11 @@ namespace SetConnectPassword
                         Dictionary<string, string> dict = new Dictionary<string, string>();
                         // If the key does not exist, OpenSubKey returns null. The resulting
                         // exception ends up in the message box.
-                        foreach (var subKey in RegistryAccess.ReadValueNames(path))
+                        foreach (var valueName in RegistryAccess.ReadValueNames(path))
                         {
                             // Value names are unique within one registry key, so Add cannot hit a
                             // duplicate here.
-                            dict.Add(subKey, RegistryAccess.Read(path, subKey));
+                            dict.Add(valueName, RegistryAccess.Read(path, valueName));
                         }
                         if (dict.Count > 0)
                         {
@@ -105,9 +105,9 @@ namespace SetConnectPassword
 
     class RegistryAccess
     {
-        public static bool Write(string regPath, string keyName, string value)
+        public static bool Write(string regPath, string valueName, string value)
         {
-            if (regPath == null || keyName == null || value == null)
+            if (regPath == null || valueName == null || value == null)
             {
                 return false;
             }
@@ -116,7 +116,7 @@ namespace SetConnectPassword
                 // CreateSubKey creates any missing part of the path and opens the key writable.
                 using (var key = Registry.CurrentUser.CreateSubKey(regPath, true))
                 {
-                    key.SetValue(keyName, value);
+                    key.SetValue(valueName, value);
                 }
 
                 return true;
@@ -127,10 +127,10 @@ namespace SetConnectPassword
             }
         }
 
-        public static string Read(string regPath, string keyName)
+        public static string Read(string regPath, string valueName)
         {
             string value = null;
-            if (regPath == null || keyName == null)
+            if (regPath == null || valueName == null)
             {
                 return null;
             }
@@ -139,7 +139,7 @@ namespace SetConnectPassword
                 using (var key = Registry.CurrentUser.OpenSubKey(regPath, false))
                 {
                     // Casting to string throws if the value is stored with a non-string type.
-                    value = (string)key.GetValue(keyName);
+                    value = (string)key.GetValue(valueName);
                 }
 
                 return value;
@@ -152,7 +152,7 @@ namespace SetConnectPassword
 
         public static string[] ReadValueNames(string regPath)
         {
-            string[] subKeys = null;
+            string[] valueNames = null;
             if (regPath == null)
             {
                 return null;
@@ -161,10 +161,10 @@ namespace SetConnectPassword
             {
                 using (var key = Registry.CurrentUser.OpenSubKey(regPath, false))
                 {
-                    subKeys = key.GetValueNames();
+                    valueNames = key.GetValueNames();
                 }
 
-                return subKeys;
+                return valueNames;
             }
             catch (Exception ex)
             {

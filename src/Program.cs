@@ -129,7 +129,6 @@ namespace SetConnectPassword
 
         public static string Read(string regPath, string valueName)
         {
-            string value = null;
             if (regPath == null || valueName == null)
             {
                 return null;
@@ -139,10 +138,8 @@ namespace SetConnectPassword
                 using (var key = Registry.CurrentUser.OpenSubKey(regPath, false))
                 {
                     // Casting to string throws if the value is stored with a non-string type.
-                    value = (string)key.GetValue(valueName);
+                    return (string)key.GetValue(valueName);
                 }
-
-                return value;
             }
             catch (Exception ex)
             {
@@ -152,7 +149,6 @@ namespace SetConnectPassword
 
         public static string[] ReadValueNames(string regPath)
         {
-            string[] valueNames = null;
             if (regPath == null)
             {
                 return null;
@@ -161,10 +157,8 @@ namespace SetConnectPassword
             {
                 using (var key = Registry.CurrentUser.OpenSubKey(regPath, false))
                 {
-                    valueNames = key.GetValueNames();
+                    return key.GetValueNames();
                 }
-
-                return valueNames;
             }
             catch (Exception ex)
             {
